@@ -315,5 +315,11 @@ internal sealed class MainForm : Form
             RefreshLists();
             args.Handled = true;
         }
+        else if (args.KeyCode == Keys.F12)
+        {
+            logBox.Visible = !logBox.Visible;
+            ClientSize = logBox.Visible ? logSize : normalSize;
+            args.Handled = true;
+        }
     }
 }

@@ -7,7 +7,9 @@ internal static class Program
     [SupportedOSPlatform("windows7.0")]
     private static int Main()
     {
+#if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

@@ -102,7 +102,7 @@ internal sealed class WindowsVoiceRegistry : IVoiceRegistry, IDisposable
             Vendor: GetString(attributes, "Vendor"),
             Language: GetString(attributes, "Language"),
             Clsid: GetString(voice, "CLSID"),
-            DisplayName: GetString(voice, string.Empty) ?? GetString(attributes, "Name") ?? tokenName,
+            Display: GetString(voice, string.Empty) ?? GetString(attributes, "Name") ?? tokenName,
             Age: GetString(attributes, "Age"),
             Gender: GetString(attributes, "Gender"),
             ThoriumBridge: GetString(attributes, "ThoriumBridge")
