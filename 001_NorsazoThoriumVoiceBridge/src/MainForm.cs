@@ -2,6 +2,7 @@ namespace Norsazo.ThoriumVoiceBridge;
 
 using System.Runtime.Versioning;
 using System.Reflection;
+using System.Security;
 
 [SupportedOSPlatform("windows7.0")]
 internal sealed class MainForm : Form
@@ -211,9 +212,11 @@ internal sealed class MainForm : Form
             .ToArray();
 
         var changedCount = 0;
+        var accessDenied = false;
         foreach (var row in rows)
         {
-            // Each voice is handled on its own; one failure is logged and the rest still run.
+            // Each voice is handled on its own; one failure is logged and the rest still run. A missing
+            // administrator right is also shown to the user after the loop.
             try
             {
                 var result = source == leftList
@@ -228,6 +231,7 @@ internal sealed class MainForm : Form
             catch (Exception exception)
             {
                 Log($"FEJL ({row.Voice.TokenName}): {exception.Message}");
+                accessDenied |= exception is UnauthorizedAccessException or SecurityException;
             }
         }
 
@@ -244,6 +248,10 @@ internal sealed class MainForm : Form
                 "Info",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information);
+        }
+        if (accessDenied)
+        {
+            MessageBox.Show("Programmet skal køres som Administrator.", "Mangler rettigheder", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 

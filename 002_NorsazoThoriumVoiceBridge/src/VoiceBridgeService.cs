@@ -32,7 +32,7 @@ public sealed class VoiceBridgeService
             source.Vendor,
             source.LanguageHex,
             source.Clsid,
-            source.DisplayName,
+            source.Display,
             source.Age,
             source.Gender,
             ThoriumBridge: BridgeMarkerValue);

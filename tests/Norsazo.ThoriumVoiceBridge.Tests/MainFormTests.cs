@@ -105,4 +105,34 @@ public sealed class MainFormTests
         Assert.False(log.Visible);
         Assert.Equal(new Size(988, 453), form.ClientSize);
     }
+
+    [Fact]
+    public void MissingAdministratorRightIsShownToTheUser()
+    {
+        TestRegistry.Reset(out var registry);
+        using var _ = registry;
+        TestRegistry.AddVoice(TestRegistry.SapiPath, "nordlys_karen_da", "Karen", "Nordlys Tale", "406");
+        using var form = new MainForm(new VoiceBridgeService(new DeniedRegistry(registry)));
+        form.Show();
+        Application.DoEvents();
+        List(form, 0).Items[0].Checked = true;
+        // Records and closes each message box the click opens.
+        var captions = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(open => open != form).ToList().ForEach(box => { captions.Add(box.Text); box.Close(); });
+        timer.Start();
+
+        form.Controls.OfType<Button>().Single().PerformClick();
+
+        Assert.Equal(["Mangler rettigheder"], captions);
+    }
+
+    // Reads the registry but refuses every write, as Windows does for a user without administrator rights.
+    private sealed class DeniedRegistry(IVoiceRegistry registry) : IVoiceRegistry
+    {
+        public IReadOnlyList<VoiceToken> GetVoices(VoiceRegistryHive hive) => registry.GetVoices(hive);
+        public VoiceToken? GetVoice(VoiceRegistryHive hive, string tokenName) => registry.GetVoice(hive, tokenName);
+        public void SetVoice(VoiceRegistryHive hive, VoiceToken voice) => throw new UnauthorizedAccessException();
+        public bool DeleteVoice(VoiceRegistryHive hive, string tokenName) => throw new UnauthorizedAccessException();
+    }
 }
