@@ -54,7 +54,7 @@ internal sealed class WindowsVoiceRegistry : IVoiceRegistry, IDisposable
         SetOptional(attributes, "Vendor", voice.Vendor);
         // ThoriumBridge = "1" marks a token as written by this tool; the service can read it back
         // from the ThoriumBridge field.
-        attributes.SetValue("ThoriumBridge", "1", RegistryValueKind.String);
+        attributes.SetValue(VoiceBridgeService.BridgeMarkerName, VoiceBridgeService.BridgeMarkerValue, RegistryValueKind.String);
     }
 
     public bool DeleteVoice(VoiceRegistryHive hive, string tokenName)
@@ -105,7 +105,7 @@ internal sealed class WindowsVoiceRegistry : IVoiceRegistry, IDisposable
             Display: GetString(voice, string.Empty) ?? GetString(attributes, "Name") ?? tokenName,
             Age: GetString(attributes, "Age"),
             Gender: GetString(attributes, "Gender"),
-            ThoriumBridge: GetString(attributes, "ThoriumBridge")
+            ThoriumBridge: GetString(attributes, VoiceBridgeService.BridgeMarkerName)
         );
     }
 
