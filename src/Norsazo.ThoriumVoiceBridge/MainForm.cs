@@ -103,7 +103,7 @@ internal sealed class MainForm : Form
         actionButton.Click += (_, _) => RunAction();
     }
 
-    private void OnItemCheck(ListView source, ItemCheckEventArgs args, bool canSelect)
+    private void OnItemCheck(ListView source, ItemCheckEventArgs args, bool isLeftList)
     {
         if (args.Index < 0 || args.Index >= source.Items.Count)
         {
@@ -123,7 +123,7 @@ internal sealed class MainForm : Form
         // whether to install or remove.
         if (args.NewValue == CheckState.Checked)
         {
-            UncheckAll(canSelect ? rightList : leftList);
+            UncheckAll(isLeftList ? rightList : leftList);
         }
     }
 
