@@ -1,7 +1,6 @@
 namespace Norsazo.ThoriumVoiceBridge;
 
 using System.Runtime.Versioning;
-using System.Reflection;
 using System.Security;
 
 [SupportedOSPlatform("windows7.0")]
@@ -287,7 +286,7 @@ internal sealed class MainForm : Form
     private void SetStatus()
     {
         statusLabel.Text = "Tilføj eller fjern oplæsningsstemmer, så de kan bruges i Thorium Reader.";
-            statusLabel.ForeColor = SystemColors.ControlText;
+        statusLabel.ForeColor = SystemColors.ControlText;
     }
 
     private void UncheckAll(ListView list)

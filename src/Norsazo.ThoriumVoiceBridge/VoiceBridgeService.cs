@@ -68,8 +68,7 @@ public sealed class VoiceBridgeService
         // Hex digits only, 1-4 chars.
         if (value.All(Uri.IsHexDigit))
         {
-            var hexLen = value.Length;
-            if (hexLen is >= 1 and <= 4)
+            if (value.Length is >= 1 and <= 4)
                 return value.PadLeft(4, '0').ToUpperInvariant();
         }
 
